@@ -221,10 +221,10 @@ namespace ValraFen
                     sf.Alignment = StringAlignment.Center;
                     break;
                 case EmunAlignType.Left:
-                    sf.Alignment = StringAlignment.Far;
+                    sf.Alignment = StringAlignment.Near;
                     break;
                 case EmunAlignType.Right:
-                    sf.Alignment = StringAlignment.Near;
+                    sf.Alignment = StringAlignment.Far;
                     break;
             }
             sf.LineAlignment = StringAlignment.Center;

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Xunit;
 using ZXing;
 
@@ -57,6 +58,17 @@ namespace ValraFen.Tests
                 Assert.Equal("5901234123457", found[BarcodeFormat.EAN_13]);
             }
             Assert.Null(await new JSPrint().Print(null));
+        }
+
+        [Fact]
+        public async Task LeftAlignedTextStartsAtTheLeftOfItsBox()
+        {
+            string json = @"{""PrintName"":""Label"",""Width"":600,""Height"":100,""Items"":[
+                {""Type"":0,""Align"":0,""X"":0,""Y"":0,""Width"":600,""Height"":40,""Font"":""DejaVu Sans"",""Size"":12,""Content"":""Leftward""}]}";
+            string pdf = await PrintAndWait(json);
+            XNamespace ns = "http://www.w3.org/1999/xhtml";
+            var word = XDocument.Parse(Run("pdftotext", $"-bbox \"{pdf}\" -")).Descendants(ns + "word").Single(w => w.Value == "Leftward");
+            Assert.InRange(double.Parse((string)word.Attribute("xMin"), System.Globalization.CultureInfo.InvariantCulture), 0, 5);
         }
     }
 }
