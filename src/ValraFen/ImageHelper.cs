@@ -226,13 +226,11 @@ namespace ValraFen
                     System.Drawing.Imaging.EncoderParameters ep = new System.Drawing.Imaging.EncoderParameters(1);
                     System.Drawing.Imaging.EncoderParameter ePara = new System.Drawing.Imaging.EncoderParameter(sFormat, level);
                     ep.Param[0] = ePara;
-                    using (MemoryStream saveStream = new MemoryStream())
-                    {
-                        B.Save(saveStream, encoderParams, ep);
-                        Image newImg = Image.FromStream(saveStream);
-                        saveStream.Close();
-                        return newImg;
-                    }
+                    //流须在图片存续期间保持打开，交由图片持有
+                    MemoryStream saveStream = new MemoryStream();
+                    B.Save(saveStream, encoderParams, ep);
+                    Image newImg = Image.FromStream(saveStream);
+                    return newImg;
                 }
                 catch (System.Exception e)
                 {
@@ -262,11 +260,9 @@ namespace ValraFen
             }
             else
             {
-                using (MemoryStream ms = new MemoryStream(byteArrayIn, 0, byteArrayIn.Length))
-                {
-                    Image returnImage = Image.FromStream(ms);
-                    return returnImage;
-                }
+                //流须在图片存续期间保持打开，交由图片持有
+                Image returnImage = Image.FromStream(new MemoryStream(byteArrayIn, 0, byteArrayIn.Length));
+                return returnImage;
             }
         }
 
@@ -278,10 +274,8 @@ namespace ValraFen
         public static Image Base64ToImage(string strbase64)
         {
             var arr = Convert.FromBase64String(strbase64.Replace("data:image/png;base64,", ""));
-            using (MemoryStream ms = new MemoryStream(arr))
-            {
-                return Image.FromStream(ms);
-            }
+            //流须在图片存续期间保持打开，交由图片持有
+            return Image.FromStream(new MemoryStream(arr));
         }
 
 
