@@ -27,7 +27,7 @@ namespace ValraFen
             var intNewWidth = newSize.Width;
             var intNewHeight = newSize.Height;
 
-            //宽度比目standard大 
+            //宽度比目标大 
             if (intSourceHeight > intNewHeight || intSourceWidht > intNewWidth)
             {
                 if ((intSourceWidht * intNewHeight) > (intSourceHeight * intNewWidth))
