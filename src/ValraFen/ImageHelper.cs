@@ -77,12 +77,10 @@ namespace ValraFen
             //原图画到模板图上保证等比
             bmPhoto = new Bitmap(newSize.Width, newSize.Height);
 
-            Image imgPhoto = bmPhoto;
-
             x = (newSize.Width - targetSize.Width) / 2;
             y = newSize.Height - targetSize.Height;
 
-            Graphics gfxPhoto = Graphics.FromImage(imgPhoto);
+            Graphics gfxPhoto = Graphics.FromImage(bmPhoto);
             gfxPhoto.SmoothingMode = SmoothingMode.AntiAlias;
             gfxPhoto.InterpolationMode = InterpolationMode.NearestNeighbor;
             gfxPhoto.PixelOffsetMode = PixelOffsetMode.HighSpeed;
