@@ -230,9 +230,8 @@ namespace ValraFen
                     Image newImg = Image.FromStream(saveStream);
                     return newImg;
                 }
-                catch (System.Exception e)
+                catch (System.Exception)
                 {
-                    _ = e.Message;
                     return I;
                 }
                 finally
